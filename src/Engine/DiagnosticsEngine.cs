@@ -834,11 +834,11 @@ public class DiagnosticsEngine
         var iperfService = new IperfService();
 
         var result = await iperfService.RunAsync(
-            host: _config.Iperf.Server,
+            server: _config.Iperf.Server,
             port: _config.Iperf.Port,
             durationSeconds: profile.IperfDurationSeconds,
             parallelStreams: _config.Iperf.ParallelStreams,
-            isDownloadTest: false,
+            reverse: false,
             logCallback: message =>
             {
                 if (!cancellationToken.IsCancellationRequested)
@@ -902,11 +902,11 @@ public class DiagnosticsEngine
         var iperfService = new IperfService();
 
         var result = await iperfService.RunAsync(
-            host: _config.Iperf.Server,
+            server: _config.Iperf.Server,
             port: _config.Iperf.Port,
             durationSeconds: profile.IperfDurationSeconds,
             parallelStreams: _config.Iperf.ParallelStreams,
-            isDownloadTest: true,
+            reverse: true,
             logCallback: message =>
             {
                 if (!cancellationToken.IsCancellationRequested)

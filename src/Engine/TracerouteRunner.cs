@@ -28,7 +28,7 @@ namespace VelnoNix.Engine
                 host,
                 maxHops: 30,
                 timeoutMs: 2000,
-                onHop: hop =>
+                hopCallback: hop =>
                 {
                     // Hops that do not answer are shown with "*", as classic traceroute output
                     // does.
