@@ -11,21 +11,13 @@ public class InternetQualityService
     /// finishes.
     /// </summary>
     public async Task<List<InternetTargetResult>> RunAsync(
+        IReadOnlyList<(string Name, string Host)> targets,
         Action<string>? logCallback = null,
         Action<int, string>? progressCallback = null)
     {
         var results = new List<InternetTargetResult>();
 
         var pingService = new PingService();
-
-        // The targets mix one name and two IP literals, so a failure of only the named target
-        // points toward DNS rather than reachability.
-        var targets = new List<(string Name, string Host)>
-    {
-        ("Vendor Cloud", "diag.vendor.example"),
-        ("Cloudflare", "1.1.1.1"),
-        ("Google DNS", "8.8.8.8")
-    };
 
         int totalTargets = targets.Count;
 

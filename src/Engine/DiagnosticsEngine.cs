@@ -227,6 +227,7 @@ public class DiagnosticsEngine
             var dnsResults = await dnsRunner.RunAsync(
                 hostsToResolve,
                 knownHealthyHosts,
+                _config.DnsResolvers.Select(resolver => (resolver.Name, resolver.Address)),
                 logCallback,
                 progressCallback,
                 cancellationToken);
@@ -304,6 +305,7 @@ public class DiagnosticsEngine
 
         var internetResults =
             await internetService.RunAsync(
+                _config.InternetTargets.Select(target => (target.Name, target.Host)).ToList(),
                 message =>
                 {
                     if (!cancellationToken.IsCancellationRequested)

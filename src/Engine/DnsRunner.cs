@@ -25,6 +25,7 @@ public sealed class DnsRunner
     public async Task<List<DnsTestResult>> RunAsync(
         IEnumerable<string> systemHosts,
         IEnumerable<string> directQueryHosts,
+        IEnumerable<(string Name, string Address)> resolverList,
         Action<string>? logCallback,
         Action<int, string>? progressCallback,
         CancellationToken cancellationToken)
@@ -35,11 +36,9 @@ public sealed class DnsRunner
         var normalizedSystemHosts = NormalizeHosts(systemHosts);
         var normalizedDirectHosts = NormalizeHosts(directQueryHosts);
 
-        var resolvers = new[]
-        {
-            new ResolverDefinition("Cloudflare", "1.1.1.1"),
-            new ResolverDefinition("Google", "8.8.8.8")
-        };
+        var resolvers = resolverList
+            .Select(resolver => new ResolverDefinition(resolver.Name, resolver.Address))
+            .ToArray();
 
         // Each direct host is queried once per resolver, so with 3 system hosts and 2 direct hosts
         // the total is 3 + 2 × 2 = 7.
@@ -48,7 +47,10 @@ public sealed class DnsRunner
 
         logCallback?.Invoke("Starting DNS diagnostics...");
         logCallback?.Invoke("System DNS tests use the DNS servers configured in Windows.");
-        logCallback?.Invoke("Direct resolver tests send DNS queries directly to Cloudflare and Google on UDP port 53.");
+        logCallback?.Invoke(
+            "Direct resolver tests send DNS queries directly to " +
+            string.Join(" and ", resolvers.Select(resolver => resolver.Name)) +
+            " on UDP port 53.");
         logCallback?.Invoke("");
 
         DnsTestService dnsTestService = new DnsTestService();
