@@ -3,10 +3,10 @@ using VelnoNix.Engine;
 
 namespace VelnoNix.Tests;
 
-[Collection("dnsmasq")]
+[Collection("loopback servers")]
 public class DnsRunnerTests
 {
-    private static readonly (string Name, string Address)[] Resolvers = [("Loopback", DnsmasqFixture.Address)];
+    private static readonly (string Name, string Address)[] Resolvers = [("Loopback", LoopbackServers.DnsAddress)];
 
     [Fact]
     public async Task RunAsync_DirectQueries_CarryTheAnswerOrTheResponseCode()
@@ -16,7 +16,7 @@ public class DnsRunnerTests
 
         List<DnsTestResult> results = await new DnsRunner().RunAsync(
             [],
-            [DnsmasqFixture.KnownHost, "unknown.example"],
+            [LoopbackServers.KnownHost, "unknown.example"],
             Resolvers,
             log.Add,
             (value, _) => progress.Add(value),
@@ -28,14 +28,14 @@ public class DnsRunnerTests
         Assert.True(answered.Success, answered.Error);
         Assert.Equal("Direct resolver", answered.TestType);
         Assert.Equal("NoError", answered.ResponseCode);
-        Assert.Equal([DnsmasqFixture.KnownAddress], answered.ResolvedAddresses);
+        Assert.Equal([LoopbackServers.KnownAddress], answered.ResolvedAddresses);
 
         DnsTestResult refused = results[1];
         Assert.False(refused.Success);
         Assert.Equal("Refused", refused.ResponseCode);
         Assert.Equal("Resolver returned Refused.", refused.Error);
 
-        Assert.Contains(log, line => line.StartsWith("DNS OK - Loopback (127.0.0.1) - " + DnsmasqFixture.KnownHost));
+        Assert.Contains(log, line => line.StartsWith("DNS OK - Loopback (127.0.0.1) - " + LoopbackServers.KnownHost));
         Assert.Contains("DNS diagnostics completed: 1/2 successful.", log);
         Assert.Equal([89, 94], progress);
     }
@@ -64,7 +64,7 @@ public class DnsRunnerTests
     {
         var service = new DnsTestService();
 
-        DnsTestResult direct = await service.QueryResolverAsync(" ", "Loopback", DnsmasqFixture.Address, 3000, CancellationToken.None);
+        DnsTestResult direct = await service.QueryResolverAsync(" ", "Loopback", LoopbackServers.DnsAddress, 3000, CancellationToken.None);
         DnsTestResult system = await service.ResolveWithSystemDnsAsync("", 3000, CancellationToken.None);
 
         foreach (DnsTestResult result in new[] { direct, system })

@@ -35,7 +35,7 @@ public class SqlMonitoringServiceTests
     [Fact]
     public async Task RunAsync_ClosedPort_FailsWithError()
     {
-        int port = TestHosts.FreeTcpPort();
+        int port = TestSupport.FreeTcpPort();
 
         SqlMonitoringResult result = await new SqlMonitoringService().RunAsync("127.0.0.1", port, 1, 1);
 
