@@ -58,7 +58,7 @@ public partial class MainWindow : Window
         RefreshSystemInfoPanel();
         if (_selectedProfile is not null)
         {
-            ResetStatusPanel(_selectedProfile);
+            ResetStatusPanel(CreateRunProfile(_selectedProfile, RunSqlCheckBox.IsChecked == true));
         }
 
     }

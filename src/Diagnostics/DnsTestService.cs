@@ -265,8 +265,8 @@ public sealed class DnsTestService
     }
 
     /// <summary>
-    /// Walks the whole packet and collects IN-class A and AAAA records from the answer, authority
-    /// and additional sections.
+    /// Walks the whole packet and collects IN-class A and AAAA records from the answer section;
+    /// the authority and additional sections are skipped.
     /// </summary>
     private static ParsedDnsResponse ParseResponse(byte[] buffer, ushort expectedTransactionId)
     {
@@ -321,13 +321,13 @@ public sealed class DnsTestService
             ushort dataLength = ReadUInt16(buffer, ref offset);
             EnsureAvailable(buffer, offset, dataLength);
 
-            // Records are read by their type and length, so an address from an unrelated name in
-            // the same packet is also collected.
-            if (recordClass == 1 && type == 1 && dataLength == 4)
+            // Answer records are read by their type and length, so an address from an unrelated
+            // name in the answer section is also collected.
+            if (i < answers && recordClass == 1 && type == 1 && dataLength == 4)
             {
                 addresses.Add(new IPAddress(buffer.AsSpan(offset, 4)).ToString());
             }
-            else if (recordClass == 1 && type == 28 && dataLength == 16)
+            else if (i < answers && recordClass == 1 && type == 28 && dataLength == 16)
             {
                 addresses.Add(new IPAddress(buffer.AsSpan(offset, 16)).ToString());
             }

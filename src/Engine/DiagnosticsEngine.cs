@@ -268,7 +268,13 @@ public class DiagnosticsEngine
         }
         catch (OperationCanceledException)
         {
-            runResult.WasCancelled = true;
+            // Set under the iPerf list's lock, so a periodic run that ends after the return is
+            // not added to the returned result.
+            lock (runResult.IperfRuns)
+            {
+                runResult.WasCancelled = true;
+            }
+
             runResult.FinishedAt = DateTime.Now;
 
             AddIncidentsToResult(runResult);
@@ -784,10 +790,11 @@ public class DiagnosticsEngine
                 iperfRun.DownloadResult != null)
             {
                 // Locked because periodic runs add to this list while other monitors work on the
-                // same result; the Contains check stops a run being added twice.
+                // same result; once a cancelled run has returned nothing is added, and the Contains
+                // check stops a run being added twice.
                 lock (runResult.IperfRuns)
                 {
-                    if (!runResult.IperfRuns.Contains(iperfRun))
+                    if (!runResult.WasCancelled && !runResult.IperfRuns.Contains(iperfRun))
                     {
                         runResult.IperfRuns.Add(iperfRun);
                     }
